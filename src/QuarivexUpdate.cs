@@ -5,7 +5,6 @@ using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
-using System.Linq.Expressions;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.RegularExpressions;
@@ -13,15 +12,6 @@ using System.Threading;
 using System.Windows.Forms;
 using System.Runtime.Serialization;
 using System.Runtime.Serialization.Json;
-using System.Runtime;
-using System.Runtime.CompilerServices;
-using System.Runtime.InteropServices;
-using System.Runtime.Versioning;
-using System.Runtime.ConstrainedExecution;
-using System.Runtime.ExceptionServices;
-using System.Runtime.Remoting;
-using System.Diagnostics.CodeAnalysis;
-using Microsoft.CSharp;
 
 [DataContract]
 public sealed class UpdateJob {
